@@ -1065,7 +1065,7 @@ namespace LprConnector
                          + strTimeMinute + ":"
                          + strTimeSecond;
 
-            string stringAlarm = "Face detection result, Front-end devices：" + struFaceDetect.struDevInfo.struDevIP + "，Alarm time：" + stringTime;
+            string stringAlarm = "Face detection result, Front-end devices：" + struFaceDetect.struDevInfo.struDevIP.sIpV4 + "，Alarm time：" + stringTime;
             UpdateClientList(System.DateTime.Now.ToString(), str, stringAlarm);
         }
 
