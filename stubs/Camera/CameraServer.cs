@@ -252,7 +252,7 @@ namespace Camera
         /// <summary>
         /// The structure's bytes as Marshal lays them out, padded with zeros to size.
         /// </summary>
-        private static byte[] Bytes(object structure, int size)
+        public static byte[] Bytes(object structure, int size)
         {
             byte[] bytes = new byte[size];
             IntPtr buffer = Marshal.AllocHGlobal(size);

@@ -462,7 +462,7 @@ namespace LprConnector
         }
 
         /// <summary>
-        /// Stops the SDK: every alarm reader and every session ends.
+        /// Stops the SDK: every alarm reader and every session ends, and the ids start again at 0.
         /// </summary>
         public static bool NET_DVR_Cleanup()
         {
@@ -475,6 +475,8 @@ namespace LprConnector
                 alarmReaders.Clear();
                 sessions.Clear();
                 messageCallBack = null;
+                nextUserId = 0;
+                nextAlarmHandle = 0;
             }
             foreach (AlarmReader reader in readers) Stop(reader);
             return true;
