@@ -48,9 +48,9 @@ namespace LprConnector.Tests
         /// <summary>
         /// A driver set up as the host example sets it up, for the camera of this test.
         /// </summary>
-        protected LprConnector Connector(string password = Password, int port = 0)
+        protected LprConnector Connector(string password = Password)
         {
-            LprConnector connector = new LprConnector("7", "Gate camera", "Gate", "127.0.0.1", port == 0 ? Port : port, false,
+            LprConnector connector = new LprConnector("7", "Gate camera", "Gate", "127.0.0.1", Port, false,
                 Login, password, true, false, false, false, false, false, false, 0, true, false, 0, 0, 0, false, false, 0, false);
             connectors.Add(connector);
             return connector;

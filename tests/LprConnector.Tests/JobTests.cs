@@ -2,7 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Configuration;
 using System.IO;
-using System.Threading;
+using System.Text.RegularExpressions;
 using DeviceConnections;
 using Xunit;
 
@@ -44,7 +44,7 @@ namespace LprConnector.Tests
             BlockingCollection<LprPlateReceived> plates = new BlockingCollection<LprPlateReceived>();
             connector.LprPlate += (sender, e) => plates.Add(e);
             Assert.True(connector.ConnectEthernet());
-            string userId = System.Text.RegularExpressions.Regex.Match(Output, @"m_lUserID: (\d+)").Groups[1].Value;
+            string userId = Regex.Match(Output, @"m_lUserID: (\d+)").Groups[1].Value;
 
             if (its) Camera.QueueIts("XY987ZZ");
             else Camera.QueuePlate("AB123CD");
