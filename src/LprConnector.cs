@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Text;
 using System.Threading;
 using DeviceConnections;
@@ -47,9 +48,16 @@ namespace LprConnector
         int[] m_lAlarmHandle = new int[200];
 
         /// <summary>
-        /// Holds the delegate passed to the SDK (see the constructor).
+        /// Holds the delegate passed to the SDK (see the constructor). The SDK keeps one callback
+        /// for the whole process, so the delegate is shared by every connector.
         /// </summary>
-        CHCNetSDK.MSGCallBack_V31 m_falarmData_V31 = null;
+        static CHCNetSDK.MSGCallBack_V31 m_falarmData_V31 = null;
+
+        /// <summary>
+        /// The connected connectors by SDK user id. MsgCallback_V31 hands each alarm to the
+        /// connector that owns the alarm's user id.
+        /// </summary>
+        static readonly Dictionary<int, LprConnector> m_connectors = new Dictionary<int, LprConnector>();
 
         /// <summary>
         /// Scratch targets for union decoding. Each one holds the value decoded by the most recent
@@ -145,8 +153,8 @@ namespace LprConnector
                         "RealTimePlatesRecognition: " + RealTimePlatesRecognition);
                     if (m_falarmData_V31 == null)
                     {
-                        // The delegate is kept in a field because the SDK holds only a native
-                        // function pointer to it. If the delegate were a local, the garbage
+                        // The delegate is kept in a static field because the SDK holds only a
+                        // native function pointer to it. If the delegate were a local, the garbage
                         // collector could reclaim it while the SDK still calls it, and the next
                         // alarm would jump into freed code. Do not inline this into the
                         // registration call.
@@ -242,12 +250,27 @@ namespace LprConnector
         {
             //以下代码仅供参考，实际使用请根据设备报警信息的初始化类型自行选择
             //The following code is just for reference, for more alarm info, please process it according to your real usage
-            LogMessage("MsgCallback_V31: " + lCommand );
+            // The alarm goes to the connector logged in under its user id, or stays here when
+            // none is.
+            LprConnector connector;
+            lock (m_connectors)
+            {
+                if (!m_connectors.TryGetValue(pAlarmer.lUserID, out connector)) connector = this;
+            }
+            connector.LogMessage("MsgCallback_V31: " + lCommand );
             // Runs on the thread the SDK uses for callbacks. All parsing, file writes and snapshot
-            // capture happen before control returns to the SDK.
-            AlarmMessageHandle(lCommand, ref pAlarmer, pAlarmInfo, dwBufLen, pUser);
+            // capture happen before control returns to the SDK. A failure is logged here, so no
+            // exception reaches the SDK's thread.
+            try
+            {
+                connector.AlarmMessageHandle(lCommand, ref pAlarmer, pAlarmInfo, dwBufLen, pUser);
+            }
+            catch (Exception e)
+            {
+                connector.LogMessage("Error processing alarm " + lCommand + ": " + e.Message, e);
+            }
             // The callback reports success for every message, including types that are only
-            // logged.
+            // logged and messages whose handling failed.
             return true;
         }
 
@@ -1239,6 +1262,11 @@ namespace LprConnector
                     return false;
                 }
 
+                lock (m_connectors)
+                {
+                    m_connectors[m_lUserID] = this;
+                }
+
                 if (RealTimePlatesRecognition)
                 {
                     CHCNetSDK.NET_DVR_SETUPALARM_PARAM struAlarmParam = new CHCNetSDK.NET_DVR_SETUPALARM_PARAM();
@@ -1303,9 +1331,16 @@ namespace LprConnector
                 // either way.
                 CHCNetSDK.NET_DVR_Logout(m_lUserID);
 
-                // Cleanup releases the SDK as a whole. NET_DVR_Init runs only in the constructor,
-                // so connecting again after this call needs a new instance.
-                CHCNetSDK.NET_DVR_Cleanup();
+                // Cleanup releases the SDK as a whole, so it runs only when no other connector is
+                // still logged in. NET_DVR_Init runs only in the constructor, so connecting again
+                // after Cleanup needs a new instance.
+                bool last;
+                lock (m_connectors)
+                {
+                    m_connectors.Remove(m_lUserID);
+                    last = m_connectors.Count == 0;
+                }
+                if (last) CHCNetSDK.NET_DVR_Cleanup();
 
                 Connected = false;
                 _connected = false;
@@ -2106,9 +2141,9 @@ namespace LprConnector
         {
             try
             {
-                HTTP_Req = "http://" + _ip + ":" + _port + "/relays.cgi?relay=" + doorNumber;
+                string HTTP_Req = "http://" + _ip + ":" + _port + "/relays.cgi?relay=" + doorNumber;
 
-                myWebRequest1 = WebRequest.Create(HTTP_Req);
+                WebRequest myWebRequest1 = WebRequest.Create(HTTP_Req);
                 // The relay is authenticated with the same login and password that the SDK login
                 // uses.
                 myWebRequest1.Credentials = new NetworkCredential(_communicationLogin, _communicationPassword);

@@ -46,11 +46,12 @@ namespace LprConnector.Tests
         }
 
         /// <summary>
-        /// A driver set up as the host example sets it up, for the camera of this test.
+        /// A driver set up as the host example sets it up, for the camera of this test or the one
+        /// on the given port.
         /// </summary>
-        protected LprConnector Connector(string password = Password)
+        protected LprConnector Connector(string password = Password, int port = 0)
         {
-            LprConnector connector = new LprConnector("7", "Gate camera", "Gate", "127.0.0.1", Port, false,
+            LprConnector connector = new LprConnector("7", "Gate camera", "Gate", "127.0.0.1", port == 0 ? Port : port, false,
                 Login, password, true, false, false, false, false, false, false, 0, true, false, 0, 0, 0, false, false, 0, false);
             connectors.Add(connector);
             return connector;
@@ -94,7 +95,7 @@ namespace LprConnector.Tests
             }
         }
 
-        private static int FreePort()
+        protected static int FreePort()
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();

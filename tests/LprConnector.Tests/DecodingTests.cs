@@ -124,6 +124,25 @@ namespace LprConnector.Tests
         }
 
         [Fact]
+        public void PlateWhosePictureCannotBeWrittenIsLoggedNotThrown()
+        {
+            // A folder in the way of the fixed picture name makes the write fail.
+            string picture = "Plate_UserID_0_close-range picture.jpg";
+            File.Delete(picture);
+            Directory.CreateDirectory(picture);
+            try
+            {
+                CHCNetSDK.NET_DVR_PLATE_RESULT plate = new CHCNetSDK.NET_DVR_PLATE_RESULT { byResultType = 1, dwPicLen = 1 };
+                Raise(Connector(), CHCNetSDK.COMM_UPLOAD_PLATE_RESULT, plate);
+                Assert.Contains("Error processing alarm " + CHCNetSDK.COMM_UPLOAD_PLATE_RESULT, Output);
+            }
+            finally
+            {
+                Directory.Delete(picture);
+            }
+        }
+
+        [Fact]
         public void LoginFailsWhenTheCameraDoesNotAnswer()
         {
             Camera.Dispose();

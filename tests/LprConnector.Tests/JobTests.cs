@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Configuration;
 using System.IO;
 using System.Text.RegularExpressions;
+using Camera;
 using DeviceConnections;
 using Xunit;
 
@@ -66,6 +67,33 @@ namespace LprConnector.Tests
                 AssertJpeg("Plate_UserID_" + userId + "_close-range picture.jpg");
                 AssertJpeg("Plate_UserID_" + userId + "_license plate picture.jpg");
                 AssertJpeg("Plate_UserID_" + userId + "_far-range picture.jpg");
+            }
+        }
+
+        [Fact]
+        public void PlatesOfTwoCamerasReachTheirOwnConnector()
+        {
+            int otherPort = FreePort();
+            using (CameraServer other = new CameraServer(otherPort, Login, Password))
+            {
+                other.Start();
+                LprConnector first = Connector();
+                LprConnector second = Connector(port: otherPort);
+                BlockingCollection<LprPlateReceived> firstPlates = new BlockingCollection<LprPlateReceived>();
+                BlockingCollection<LprPlateReceived> secondPlates = new BlockingCollection<LprPlateReceived>();
+                first.LprPlate += (sender, e) => firstPlates.Add(e);
+                second.LprPlate += (sender, e) => secondPlates.Add(e);
+                Assert.True(first.ConnectEthernet());
+                Assert.True(second.ConnectEthernet());
+
+                Camera.QueuePlate("AB123CD");
+                Assert.Equal("AB123CD", Take(firstPlates).Plate);
+                Assert.Equal(0, secondPlates.Count);
+
+                // Disconnecting the first camera leaves the second one's alarms running.
+                Assert.True(first.Disconnect());
+                other.QueuePlate("XY987ZZ");
+                Assert.Equal("XY987ZZ", Take(secondPlates).Plate);
             }
         }
 
