@@ -88,7 +88,7 @@ namespace LprConnector.Tests
 
                 Camera.QueuePlate("AB123CD");
                 Assert.Equal("AB123CD", Take(firstPlates).Plate);
-                Assert.Equal(0, secondPlates.Count);
+                Assert.Empty(secondPlates);
 
                 // Disconnecting the first camera leaves the second one's alarms running.
                 Assert.True(first.Disconnect());
