@@ -900,8 +900,8 @@ namespace LprConnector
                 stringAlarmType = stringAlarmType + "，minimum period statistics，start time：" + stringStartTime + "，end time：" + stringStopTime;
             }
 
-            // This free must stay after both reads from StatModePtrInfo. The struct read at 720 or
-            // 728 is already a managed copy by this point.
+            // This free must stay after both reads from StatModePtrInfo. The struct read from it
+            // above is already a managed copy by this point.
             Marshal.FreeHGlobal(StatModePtrInfo);
 
             string str = pAlarmer.sDeviceIP;
