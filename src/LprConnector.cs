@@ -359,8 +359,7 @@ namespace LprConnector
         /// </summary>
         public void ProcessCommAlarm(ref CHCNetSDK.NET_DVR_ALARMER pAlarmer, IntPtr pAlarmInfo, uint dwBufLen, IntPtr pUser)
         {
-            CHCNetSDK.NET_DVR_ALARMINFO struAlarmInfo = new CHCNetSDK.NET_DVR_ALARMINFO();
-            struAlarmInfo = (CHCNetSDK.NET_DVR_ALARMINFO)Marshal.PtrToStructure(pAlarmInfo, typeof(CHCNetSDK.NET_DVR_ALARMINFO));
+            CHCNetSDK.NET_DVR_ALARMINFO struAlarmInfo = (CHCNetSDK.NET_DVR_ALARMINFO)Marshal.PtrToStructure(pAlarmInfo, typeof(CHCNetSDK.NET_DVR_ALARMINFO));
 
             string stringAlarm = "";
             string str = pAlarmer.sDeviceIP;
@@ -469,8 +468,7 @@ namespace LprConnector
         /// </summary>
         private void ProcessCommAlarm_V30(ref CHCNetSDK.NET_DVR_ALARMER pAlarmer, IntPtr pAlarmInfo, uint dwBufLen, IntPtr pUser)
         {
-            CHCNetSDK.NET_DVR_ALARMINFO_V30 struAlarmInfoV30 = new CHCNetSDK.NET_DVR_ALARMINFO_V30();
-            struAlarmInfoV30 = (CHCNetSDK.NET_DVR_ALARMINFO_V30)Marshal.PtrToStructure(pAlarmInfo, typeof(CHCNetSDK.NET_DVR_ALARMINFO_V30));
+            CHCNetSDK.NET_DVR_ALARMINFO_V30 struAlarmInfoV30 = (CHCNetSDK.NET_DVR_ALARMINFO_V30)Marshal.PtrToStructure(pAlarmInfo, typeof(CHCNetSDK.NET_DVR_ALARMINFO_V30));
             string str = pAlarmer.sDeviceIP;
 
             string stringAlarm = "";
@@ -638,8 +636,7 @@ namespace LprConnector
         /// </summary>
         private void ProcessCommAlarm_RULE(ref CHCNetSDK.NET_DVR_ALARMER pAlarmer, IntPtr pAlarmInfo, uint dwBufLen, IntPtr pUser)
         {
-            CHCNetSDK.NET_VCA_RULE_ALARM struRuleAlarmInfo = new CHCNetSDK.NET_VCA_RULE_ALARM();
-            struRuleAlarmInfo = (CHCNetSDK.NET_VCA_RULE_ALARM)Marshal.PtrToStructure(pAlarmInfo, typeof(CHCNetSDK.NET_VCA_RULE_ALARM));
+            CHCNetSDK.NET_VCA_RULE_ALARM struRuleAlarmInfo = (CHCNetSDK.NET_VCA_RULE_ALARM)Marshal.PtrToStructure(pAlarmInfo, typeof(CHCNetSDK.NET_VCA_RULE_ALARM));
 
             //报警信息 - Alarm information
             string stringAlarm = "";
@@ -747,10 +744,7 @@ namespace LprConnector
         /// </summary>
         private void ProcessCommAlarm_Plate(ref CHCNetSDK.NET_DVR_ALARMER pAlarmer, IntPtr pAlarmInfo, uint dwBufLen, IntPtr pUser)
         {
-            CHCNetSDK.NET_DVR_PLATE_RESULT struPlateResultInfo = new CHCNetSDK.NET_DVR_PLATE_RESULT();
-            uint dwSize = (uint)Marshal.SizeOf(struPlateResultInfo);
-
-            struPlateResultInfo = (CHCNetSDK.NET_DVR_PLATE_RESULT)Marshal.PtrToStructure(pAlarmInfo, typeof(CHCNetSDK.NET_DVR_PLATE_RESULT));
+            CHCNetSDK.NET_DVR_PLATE_RESULT struPlateResultInfo = (CHCNetSDK.NET_DVR_PLATE_RESULT)Marshal.PtrToStructure(pAlarmInfo, typeof(CHCNetSDK.NET_DVR_PLATE_RESULT));
 
             string str = "";
 
@@ -814,10 +808,7 @@ namespace LprConnector
         /// </summary>
         private void ProcessCommAlarm_ITSPlate(ref CHCNetSDK.NET_DVR_ALARMER pAlarmer, IntPtr pAlarmInfo, uint dwBufLen, IntPtr pUser)
         {
-            CHCNetSDK.NET_ITS_PLATE_RESULT struITSPlateResultInfo = new CHCNetSDK.NET_ITS_PLATE_RESULT();
-            uint dwSize = (uint)Marshal.SizeOf(struITSPlateResultInfo);
-
-            struITSPlateResultInfo = (CHCNetSDK.NET_ITS_PLATE_RESULT)Marshal.PtrToStructure(pAlarmInfo, typeof(CHCNetSDK.NET_ITS_PLATE_RESULT));
+            CHCNetSDK.NET_ITS_PLATE_RESULT struITSPlateResultInfo = (CHCNetSDK.NET_ITS_PLATE_RESULT)Marshal.PtrToStructure(pAlarmInfo, typeof(CHCNetSDK.NET_ITS_PLATE_RESULT));
 
             //保存抓拍图片 - Save the picture to file
             for (int i = 0; i < struITSPlateResultInfo.dwPicNum; i++)
@@ -860,10 +851,7 @@ namespace LprConnector
         /// </summary>
         private void ProcessCommAlarm_PDC(ref CHCNetSDK.NET_DVR_ALARMER pAlarmer, IntPtr pAlarmInfo, uint dwBufLen, IntPtr pUser)
         {
-            CHCNetSDK.NET_DVR_PDC_ALRAM_INFO struPDCInfo = new CHCNetSDK.NET_DVR_PDC_ALRAM_INFO();
-            uint dwSize = (uint)Marshal.SizeOf(struPDCInfo);
-
-            struPDCInfo = (CHCNetSDK.NET_DVR_PDC_ALRAM_INFO)Marshal.PtrToStructure(pAlarmInfo, typeof(CHCNetSDK.NET_DVR_PDC_ALRAM_INFO));
+            CHCNetSDK.NET_DVR_PDC_ALRAM_INFO struPDCInfo = (CHCNetSDK.NET_DVR_PDC_ALRAM_INFO)Marshal.PtrToStructure(pAlarmInfo, typeof(CHCNetSDK.NET_DVR_PDC_ALRAM_INFO));
 
             string stringAlarmType;
             stringAlarmType = "People counting statistics，Enter number：" + struPDCInfo.dwEnterNum + "，Exit number：" + struPDCInfo.dwLeaveNum;
@@ -916,10 +904,7 @@ namespace LprConnector
         /// </summary>
         private void ProcessCommAlarm_PARK(ref CHCNetSDK.NET_DVR_ALARMER pAlarmer, IntPtr pAlarmInfo, uint dwBufLen, IntPtr pUser)
         {
-            CHCNetSDK.NET_ITS_PARK_VEHICLE struParkInfo = new CHCNetSDK.NET_ITS_PARK_VEHICLE();
-            uint dwSize = (uint)Marshal.SizeOf(struParkInfo);
-
-            struParkInfo = (CHCNetSDK.NET_ITS_PARK_VEHICLE)Marshal.PtrToStructure(pAlarmInfo, typeof(CHCNetSDK.NET_ITS_PARK_VEHICLE));
+            CHCNetSDK.NET_ITS_PARK_VEHICLE struParkInfo = (CHCNetSDK.NET_ITS_PARK_VEHICLE)Marshal.PtrToStructure(pAlarmInfo, typeof(CHCNetSDK.NET_ITS_PARK_VEHICLE));
 
             string str = pAlarmer.sDeviceIP;
             for (int i = 0; i < struParkInfo.dwPicNum; i++)
@@ -952,10 +937,7 @@ namespace LprConnector
 
         private void ProcessCommAlarm_VQD(ref CHCNetSDK.NET_DVR_ALARMER pAlarmer, IntPtr pAlarmInfo, uint dwBufLen, IntPtr pUser)
         {
-            CHCNetSDK.NET_DVR_DIAGNOSIS_UPLOAD struDiagnosisInfo = new CHCNetSDK.NET_DVR_DIAGNOSIS_UPLOAD();
-            uint dwSize = (uint)Marshal.SizeOf(struDiagnosisInfo);
-
-            struDiagnosisInfo = (CHCNetSDK.NET_DVR_DIAGNOSIS_UPLOAD)Marshal.PtrToStructure(pAlarmInfo, typeof(CHCNetSDK.NET_DVR_DIAGNOSIS_UPLOAD));
+            CHCNetSDK.NET_DVR_DIAGNOSIS_UPLOAD struDiagnosisInfo = (CHCNetSDK.NET_DVR_DIAGNOSIS_UPLOAD)Marshal.PtrToStructure(pAlarmInfo, typeof(CHCNetSDK.NET_DVR_DIAGNOSIS_UPLOAD));
 
             string str = pAlarmer.sDeviceIP;
 
@@ -977,10 +959,7 @@ namespace LprConnector
         /// </summary>
         private void ProcessCommAlarm_FaceSnap(ref CHCNetSDK.NET_DVR_ALARMER pAlarmer, IntPtr pAlarmInfo, uint dwBufLen, IntPtr pUser)
         {
-            CHCNetSDK.NET_VCA_FACESNAP_RESULT struFaceSnapInfo = new CHCNetSDK.NET_VCA_FACESNAP_RESULT();
-            uint dwSize = (uint)Marshal.SizeOf(struFaceSnapInfo);
-
-            struFaceSnapInfo =
+            CHCNetSDK.NET_VCA_FACESNAP_RESULT struFaceSnapInfo =
                 (CHCNetSDK.NET_VCA_FACESNAP_RESULT)Marshal.PtrToStructure(pAlarmInfo, typeof(CHCNetSDK.NET_VCA_FACESNAP_RESULT));
 
             //保存抓拍图片 - Save the picture to file
@@ -1015,10 +994,7 @@ namespace LprConnector
 
         private void ProcessCommAlarm_FaceMatch(ref CHCNetSDK.NET_DVR_ALARMER pAlarmer, IntPtr pAlarmInfo, uint dwBufLen, IntPtr pUser)
         {
-            CHCNetSDK.NET_VCA_FACESNAP_MATCH_ALARM struFaceMatch = new CHCNetSDK.NET_VCA_FACESNAP_MATCH_ALARM();
-            uint dwSize = (uint)Marshal.SizeOf(struFaceMatch);
-
-            struFaceMatch =
+            CHCNetSDK.NET_VCA_FACESNAP_MATCH_ALARM struFaceMatch =
                 (CHCNetSDK.NET_VCA_FACESNAP_MATCH_ALARM)Marshal.PtrToStructure(pAlarmInfo, typeof(CHCNetSDK.NET_VCA_FACESNAP_MATCH_ALARM));
 
             //保存抓拍图片 - Save the picture to file
@@ -1069,10 +1045,7 @@ namespace LprConnector
 
         private void ProcessCommAlarm_FaceDetect(ref CHCNetSDK.NET_DVR_ALARMER pAlarmer, IntPtr pAlarmInfo, uint dwBufLen, IntPtr pUser)
         {
-            CHCNetSDK.NET_DVR_FACE_DETECTION struFaceDetect = new CHCNetSDK.NET_DVR_FACE_DETECTION();
-            uint dwSize = (uint)Marshal.SizeOf(struFaceDetect);
-
-            struFaceDetect =
+            CHCNetSDK.NET_DVR_FACE_DETECTION struFaceDetect =
                 (CHCNetSDK.NET_DVR_FACE_DETECTION)Marshal.PtrToStructure(pAlarmInfo, typeof(CHCNetSDK.NET_DVR_FACE_DETECTION));
 
             string str = pAlarmer.sDeviceIP;
@@ -1094,10 +1067,7 @@ namespace LprConnector
 
         private void ProcessCommAlarm_CIDAlarm(ref CHCNetSDK.NET_DVR_ALARMER pAlarmer, IntPtr pAlarmInfo, uint dwBufLen, IntPtr pUser)
         {
-            CHCNetSDK.NET_DVR_CID_ALARM struCIDAlarm = new CHCNetSDK.NET_DVR_CID_ALARM();
-            uint dwSize = (uint)Marshal.SizeOf(struCIDAlarm);
-
-            struCIDAlarm =
+            CHCNetSDK.NET_DVR_CID_ALARM struCIDAlarm =
                 (CHCNetSDK.NET_DVR_CID_ALARM)Marshal.PtrToStructure(pAlarmInfo, typeof(CHCNetSDK.NET_DVR_CID_ALARM));
 
             string str = pAlarmer.sDeviceIP;
@@ -1125,10 +1095,7 @@ namespace LprConnector
 
         private void ProcessCommAlarm_AcsAlarm(ref CHCNetSDK.NET_DVR_ALARMER pAlarmer, IntPtr pAlarmInfo, uint dwBufLen, IntPtr pUser)
         {
-            CHCNetSDK.NET_DVR_ACS_ALARM_INFO struAcsAlarmInfo = new CHCNetSDK.NET_DVR_ACS_ALARM_INFO();
-            uint dwSize = (uint)Marshal.SizeOf(struAcsAlarmInfo);
-
-            struAcsAlarmInfo = (CHCNetSDK.NET_DVR_ACS_ALARM_INFO)Marshal.PtrToStructure(pAlarmInfo, typeof(CHCNetSDK.NET_DVR_ACS_ALARM_INFO));
+            CHCNetSDK.NET_DVR_ACS_ALARM_INFO struAcsAlarmInfo = (CHCNetSDK.NET_DVR_ACS_ALARM_INFO)Marshal.PtrToStructure(pAlarmInfo, typeof(CHCNetSDK.NET_DVR_ACS_ALARM_INFO));
 
             string str = pAlarmer.sDeviceIP;
 
@@ -1169,10 +1136,7 @@ namespace LprConnector
         /// </summary>
         private void ProcessCommAlarm_IDInfoAlarm(ref CHCNetSDK.NET_DVR_ALARMER pAlarmer, IntPtr pAlarmInfo, uint dwBufLen, IntPtr pUser)
         {
-            CHCNetSDK.NET_DVR_ID_CARD_INFO_ALARM struIDCardInfoAlarm = new CHCNetSDK.NET_DVR_ID_CARD_INFO_ALARM();
-            uint dwSize = (uint)Marshal.SizeOf(struIDCardInfoAlarm);
-
-            struIDCardInfoAlarm = (CHCNetSDK.NET_DVR_ID_CARD_INFO_ALARM)Marshal.PtrToStructure(pAlarmInfo, typeof(CHCNetSDK.NET_DVR_ID_CARD_INFO_ALARM));
+            CHCNetSDK.NET_DVR_ID_CARD_INFO_ALARM struIDCardInfoAlarm = (CHCNetSDK.NET_DVR_ID_CARD_INFO_ALARM)Marshal.PtrToStructure(pAlarmInfo, typeof(CHCNetSDK.NET_DVR_ID_CARD_INFO_ALARM));
 
             string str = pAlarmer.sDeviceIP;
 
