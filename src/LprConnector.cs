@@ -25,9 +25,6 @@ namespace LprConnector
     public class LprConnector : DeviceConnection
     {
         #region private properties
-        private string HTTP_Req = null;
-        private WebRequest myWebRequest;
-        private WebRequest myWebRequest1;
         /// <summary>
         /// Holds the latest SDK error code. Each failing call overwrites it, and it is only used
         /// for logging.
@@ -2107,19 +2104,19 @@ namespace LprConnector
             {
                 string HTTP_Req = "http://" + _ip + ":" + _port + "/relays.cgi?relay=" + doorNumber;
 
-                WebRequest myWebRequest1 = WebRequest.Create(HTTP_Req);
+                WebRequest myWebRequest = WebRequest.Create(HTTP_Req);
                 // The relay is authenticated with the same login and password that the SDK login
                 // uses.
-                myWebRequest1.Credentials = new NetworkCredential(_communicationLogin, _communicationPassword);
-                myWebRequest1.Method = "POST";
-                myWebRequest1.ContentType = "";
+                myWebRequest.Credentials = new NetworkCredential(_communicationLogin, _communicationPassword);
+                myWebRequest.Method = "POST";
+                myWebRequest.ContentType = "";
                 // A POST with length 0 has no body, so GetResponse can be called without opening a
                 // request stream.
-                myWebRequest1.ContentLength = 0;
+                myWebRequest.ContentLength = 0;
 
                 // Error statuses make GetResponse throw WebException, which ends in the catch
                 // below as false. On success, the body is never read; only the stream is closed.
-                StreamReader sr = new StreamReader(myWebRequest1.GetResponse().GetResponseStream(), Encoding.Default);
+                StreamReader sr = new StreamReader(myWebRequest.GetResponse().GetResponseStream(), Encoding.Default);
 
                 sr.Close();
                 return true;
