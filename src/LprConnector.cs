@@ -343,9 +343,9 @@ namespace LprConnector
                 // Unknown types are logged with their numeric code only; the payload is never
                 // read.
                 default:
-                    String str = pAlarmer.sDeviceIP;
+                    String strDevIP = pAlarmer.sDeviceIP;
                     String stringAlarm = "upload alarm，alarm message type：" + lCommand;
-                    UpdateClientList(System.DateTime.Now.ToString(), str, stringAlarm);
+                    UpdateClientList(System.DateTime.Now.ToString(), strDevIP, stringAlarm);
                     break;
             }
         }
@@ -359,7 +359,7 @@ namespace LprConnector
             CHCNetSDK.NET_DVR_ALARMINFO struAlarmInfo = (CHCNetSDK.NET_DVR_ALARMINFO)Marshal.PtrToStructure(pAlarmInfo, typeof(CHCNetSDK.NET_DVR_ALARMINFO));
 
             string stringAlarm = "";
-            string str = pAlarmer.sDeviceIP;
+            string strDevIP = pAlarmer.sDeviceIP;
 
             // dwAlarmType decides which flag array is meaningful: channels for types 0, 2, 6 and
             // 7, and disks for types 1, 4 and 5.
@@ -457,7 +457,7 @@ namespace LprConnector
                     break;
             }
 
-            UpdateClientList(System.DateTime.Now.ToString(), str, stringAlarm);
+            UpdateClientList(System.DateTime.Now.ToString(), strDevIP, stringAlarm);
         }
 
         /// <summary>
@@ -466,7 +466,7 @@ namespace LprConnector
         private void ProcessCommAlarm_V30(ref CHCNetSDK.NET_DVR_ALARMER pAlarmer, IntPtr pAlarmInfo, uint dwBufLen, IntPtr pUser)
         {
             CHCNetSDK.NET_DVR_ALARMINFO_V30 struAlarmInfoV30 = (CHCNetSDK.NET_DVR_ALARMINFO_V30)Marshal.PtrToStructure(pAlarmInfo, typeof(CHCNetSDK.NET_DVR_ALARMINFO_V30));
-            string str = pAlarmer.sDeviceIP;
+            string strDevIP = pAlarmer.sDeviceIP;
 
             string stringAlarm = "";
             switch (struAlarmInfoV30.dwAlarmType)
@@ -623,7 +623,7 @@ namespace LprConnector
                     break;
             }
 
-            UpdateClientList(System.DateTime.Now.ToString(), str, stringAlarm);
+            UpdateClientList(System.DateTime.Now.ToString(), strDevIP, stringAlarm);
 
         }
 
@@ -722,16 +722,16 @@ namespace LprConnector
             string strYear = ((struRuleAlarmInfo.dwAbsTime >> 26) + 2000).ToString();
             string strMonth = ((struRuleAlarmInfo.dwAbsTime >> 22) & 15).ToString("d2");
             string strDay = ((struRuleAlarmInfo.dwAbsTime >> 17) & 31).ToString("d2");
-            string Strhour = ((struRuleAlarmInfo.dwAbsTime >> 12) & 31).ToString("d2");
-            string Strminute = ((struRuleAlarmInfo.dwAbsTime >> 6) & 63).ToString("d2");
-            string Strsecond = ((struRuleAlarmInfo.dwAbsTime >> 0) & 63).ToString("d2");
-            strTime = strYear + "-" + strMonth + "-" + strDay + " " + Strhour + ":" + Strminute + ":" + Strsecond;
+            string strHour = ((struRuleAlarmInfo.dwAbsTime >> 12) & 31).ToString("d2");
+            string strMinute = ((struRuleAlarmInfo.dwAbsTime >> 6) & 63).ToString("d2");
+            string strSecond = ((struRuleAlarmInfo.dwAbsTime >> 0) & 63).ToString("d2");
+            strTime = strYear + "-" + strMonth + "-" + strDay + " " + strHour + ":" + strMinute + ":" + strSecond;
 
             // The IP comes from the rule structure, not from pAlarmer as in the other handlers.
             // The time passed on is the device's trigger time, not DateTime.Now.
-            string str = struRuleAlarmInfo.struDevInfo.struDevIP.sIpV4;
+            string strDevIP = struRuleAlarmInfo.struDevInfo.struDevIP.sIpV4;
 
-            UpdateClientList(strTime, str, stringAlarm);
+            UpdateClientList(strTime, strDevIP, stringAlarm);
 
         }
 
@@ -743,7 +743,7 @@ namespace LprConnector
         {
             CHCNetSDK.NET_DVR_PLATE_RESULT struPlateResultInfo = (CHCNetSDK.NET_DVR_PLATE_RESULT)Marshal.PtrToStructure(pAlarmInfo, typeof(CHCNetSDK.NET_DVR_PLATE_RESULT));
 
-            string str = "";
+            string strFileName = "";
 
             //保存抓拍图片 - Save the picture to file
             if (struPlateResultInfo.byResultType == 1 && (struPlateResultInfo.dwPicLen != 0))
@@ -751,8 +751,8 @@ namespace LprConnector
                 // The file name depends only on the user id, so each plate read overwrites the
                 // pictures of the previous one. These files are separate from the snapshot that
                 // PlateReceived captures.
-                str = "Plate_UserID_" + pAlarmer.lUserID + "_close-range picture.jpg";
-                FileStream fs = new FileStream(str, FileMode.Create);
+                strFileName = "Plate_UserID_" + pAlarmer.lUserID + "_close-range picture.jpg";
+                FileStream fs = new FileStream(strFileName, FileMode.Create);
                 int iLen = (int)struPlateResultInfo.dwPicLen;
                 byte[] by = new byte[iLen];
                 Marshal.Copy(struPlateResultInfo.pBuffer1, by, 0, iLen);
@@ -762,8 +762,8 @@ namespace LprConnector
 
             if (struPlateResultInfo.dwPicPlateLen != 0)
             {
-                str = "Plate_UserID_" + pAlarmer.lUserID + "_license plate picture.jpg";
-                FileStream fs = new FileStream(str, FileMode.Create);
+                strFileName = "Plate_UserID_" + pAlarmer.lUserID + "_license plate picture.jpg";
+                FileStream fs = new FileStream(strFileName, FileMode.Create);
                 int iLen = (int)struPlateResultInfo.dwPicPlateLen;
                 byte[] by = new byte[iLen];
                 Marshal.Copy(struPlateResultInfo.pBuffer2, by, 0, iLen);
@@ -773,8 +773,8 @@ namespace LprConnector
 
             if (struPlateResultInfo.dwFarCarPicLen != 0)
             {
-                str = "Plate_UserID_" + pAlarmer.lUserID + "_far-range picture.jpg";
-                FileStream fs = new FileStream(str, FileMode.Create);
+                strFileName = "Plate_UserID_" + pAlarmer.lUserID + "_far-range picture.jpg";
+                FileStream fs = new FileStream(strFileName, FileMode.Create);
                 int iLen = (int)struPlateResultInfo.dwFarCarPicLen;
                 byte[] by = new byte[iLen];
                 Marshal.Copy(struPlateResultInfo.pBuffer5, by, 0, iLen);
@@ -782,7 +782,7 @@ namespace LprConnector
                 fs.Close();
             }
 
-            string str1 = pAlarmer.sDeviceIP;
+            string strDevIP = pAlarmer.sDeviceIP;
             string stringAbsTime = System.Text.Encoding.UTF8.GetString(struPlateResultInfo.byAbsTime);
             // The plate bytes are GBK-encoded. The TrimEnd drops the NUL padding of the fixed-size
             // field so that equal plates compare equal.
@@ -796,7 +796,7 @@ namespace LprConnector
             LogMessage(stringAlarm);
             // Passes the local receive time and the decoded plate. The device time in byAbsTime
             // does not reach the plate event.
-            PlateReceived(System.DateTime.Now.ToString(), str1, stringPlateLicense);
+            PlateReceived(System.DateTime.Now.ToString(), strDevIP, stringPlateLicense);
         }
 
         /// <summary>
@@ -814,8 +814,8 @@ namespace LprConnector
                 {
                     // The file name holds the user id, the picture type and the 1-based index, so
                     // a new read overwrites the files with the same combination.
-                    string str = "ITS_UserID_[" + pAlarmer.lUserID + "]_Pictype_" + struITSPlateResultInfo.struPicInfo[i].byType + "_Num" + (i + 1) + ".jpg";
-                    FileStream fs = new FileStream(str, FileMode.Create);
+                    string strFileName = "ITS_UserID_[" + pAlarmer.lUserID + "]_Pictype_" + struITSPlateResultInfo.struPicInfo[i].byType + "_Num" + (i + 1) + ".jpg";
+                    FileStream fs = new FileStream(strFileName, FileMode.Create);
                     int iLen = (int)struITSPlateResultInfo.struPicInfo[i].dwDataLen;
                     byte[] by = new byte[iLen];
                     Marshal.Copy(struITSPlateResultInfo.struPicInfo[i].pBuffer, by, 0, iLen);
@@ -824,7 +824,7 @@ namespace LprConnector
                 }
             }
 
-            string str1 = pAlarmer.sDeviceIP;
+            string strDevIP = pAlarmer.sDeviceIP;
             string stringTime = "";
             stringTime = String.Format("{0:D4}", struITSPlateResultInfo.struSnapFirstPicTime.wYear) + String.Format("{0:D2}", struITSPlateResultInfo.struSnapFirstPicTime.byMonth) + String.Format("{0:D2}", struITSPlateResultInfo.struSnapFirstPicTime.byDay) + " " + String.Format("{0:D2}", struITSPlateResultInfo.struSnapFirstPicTime.byHour) + ":" + String.Format("{0:D2}", struITSPlateResultInfo.struSnapFirstPicTime.byMinute) + ":" + String.Format("{0:D2}", struITSPlateResultInfo.struSnapFirstPicTime.bySecond) + ":" + String.Format("{0:D3}", struITSPlateResultInfo.struSnapFirstPicTime.wMilliSec);
 
@@ -839,7 +839,7 @@ namespace LprConnector
 
             LogMessage(stringAlarm);
             // The local receive time is passed on, not the device's first-snapshot time.
-            PlateReceived(System.DateTime.Now.ToString(), str1, stringPlateLicense);
+            PlateReceived(System.DateTime.Now.ToString(), strDevIP, stringPlateLicense);
         }
 
         /// <summary>
@@ -850,8 +850,8 @@ namespace LprConnector
         {
             CHCNetSDK.NET_DVR_PDC_ALRAM_INFO struPDCInfo = (CHCNetSDK.NET_DVR_PDC_ALRAM_INFO)Marshal.PtrToStructure(pAlarmInfo, typeof(CHCNetSDK.NET_DVR_PDC_ALRAM_INFO));
 
-            string stringAlarmType;
-            stringAlarmType = "People counting statistics，Enter number：" + struPDCInfo.dwEnterNum + "，Exit number：" + struPDCInfo.dwLeaveNum;
+            string stringAlarm;
+            stringAlarm = "People counting statistics，Enter number：" + struPDCInfo.dwEnterNum + "，Exit number：" + struPDCInfo.dwLeaveNum;
 
             // The union is copied into unmanaged memory so it can be read as either
             // UNION_STATFRAME or UNION_STATTIME. The same size rule applies as for the
@@ -870,7 +870,7 @@ namespace LprConnector
             {
                 StatType = 0;
                 m_struStatFrame = (CHCNetSDK.UNION_STATFRAME)Marshal.PtrToStructure(StatModePtrInfo, typeof(CHCNetSDK.UNION_STATFRAME));
-                stringAlarmType = stringAlarmType + "，single frame statistics，Counting relative time mark：" + m_struStatFrame.dwRelativeTime +
+                stringAlarm = stringAlarm + "，single frame statistics，Counting relative time mark：" + m_struStatFrame.dwRelativeTime +
                     "，Counting absolute time mark：" + m_struStatFrame.dwAbsTime;
             }
 
@@ -882,18 +882,18 @@ namespace LprConnector
                 string stringStopTime;
                 stringStartTime = String.Format("{0:D4}", m_struStatTime.tmStart.dwYear) + String.Format("{0:D2}", m_struStatTime.tmStart.dwMonth) + String.Format("{0:D2}", m_struStatTime.tmStart.dwDay) + " " + String.Format("{0:D2}", m_struStatTime.tmStart.dwHour) + ":" + String.Format("{0:D2}", m_struStatTime.tmStart.dwMinute) + ":" + String.Format("{0:D2}", m_struStatTime.tmStart.dwSecond);
                 stringStopTime = String.Format("{0:D4}", m_struStatTime.tmEnd.dwYear) + String.Format("{0:D2}", m_struStatTime.tmEnd.dwMonth) + String.Format("{0:D2}", m_struStatTime.tmEnd.dwDay) + " " + String.Format("{0:D2}", m_struStatTime.tmEnd.dwHour) + ":" + String.Format("{0:D2}", m_struStatTime.tmEnd.dwMinute) + ":" + String.Format("{0:D2}", m_struStatTime.tmEnd.dwSecond);
-                stringAlarmType = stringAlarmType + "，minimum period statistics，start time：" + stringStartTime + "，end time：" + stringStopTime;
+                stringAlarm = stringAlarm + "，minimum period statistics，start time：" + stringStartTime + "，end time：" + stringStopTime;
             }
 
             // This free must stay after both reads from StatModePtrInfo. The struct read from it
             // above is already a managed copy by this point.
             Marshal.FreeHGlobal(StatModePtrInfo);
 
-            string str = pAlarmer.sDeviceIP;
+            string strDevIP = pAlarmer.sDeviceIP;
 
             // Both counts are unsigned in the structure. Convert.ToInt32 throws OverflowException
             // for values above 2,147,483,647, and nothing in this handler catches it.
-            CountPeopleReceived(Convert.ToInt32(struPDCInfo.dwEnterNum), Convert.ToInt32(struPDCInfo.dwLeaveNum), StatType, stringAlarmType, str);
+            CountPeopleReceived(Convert.ToInt32(struPDCInfo.dwEnterNum), Convert.ToInt32(struPDCInfo.dwLeaveNum), StatType, stringAlarm, strDevIP);
         }
 
         /// <summary>
@@ -903,7 +903,7 @@ namespace LprConnector
         {
             CHCNetSDK.NET_ITS_PARK_VEHICLE struParkInfo = (CHCNetSDK.NET_ITS_PARK_VEHICLE)Marshal.PtrToStructure(pAlarmInfo, typeof(CHCNetSDK.NET_ITS_PARK_VEHICLE));
 
-            string str = pAlarmer.sDeviceIP;
+            string strDevIP = pAlarmer.sDeviceIP;
             for (int i = 0; i < struParkInfo.dwPicNum; i++)
             {
                 if (struParkInfo.struPicInfo[i].dwDataLen != 0)
@@ -914,8 +914,8 @@ namespace LprConnector
                     {
                         // The name includes the device IP and user id, so several cameras do not
                         // overwrite each other's pictures, but repeated alarms from one camera do.
-                        string str1 = "Device_Park_[" + str + "]_lUerID_[" + pAlarmer.lUserID + "]_Pictype_" + struParkInfo.struPicInfo[i].byType + "_Num" + (i + 1) + ".jpg";
-                        FileStream fs = new FileStream(str1, FileMode.Create);
+                        string strFileName = "Device_Park_[" + strDevIP + "]_lUerID_[" + pAlarmer.lUserID + "]_Pictype_" + struParkInfo.struPicInfo[i].byType + "_Num" + (i + 1) + ".jpg";
+                        FileStream fs = new FileStream(strFileName, FileMode.Create);
                         int iLen = (int)struParkInfo.struPicInfo[i].dwDataLen;
                         byte[] by = new byte[iLen];
                         Marshal.Copy(struParkInfo.struPicInfo[i].pBuffer, by, 0, iLen);
@@ -929,14 +929,14 @@ namespace LprConnector
                 "，Parking space No.：" + struParkInfo.byParkingNo + ", Parking space status：" + struParkInfo.byLocationStatus +
                 "，License plate number：" + System.Text.Encoding.GetEncoding("GBK").GetString(struParkInfo.struPlateInfo.sLicense).TrimEnd(char.MinValue);
 
-            UpdateClientList(System.DateTime.Now.ToString(), str, stringAlarm);
+            UpdateClientList(System.DateTime.Now.ToString(), strDevIP, stringAlarm);
         }
 
         private void ProcessCommAlarm_VQD(ref CHCNetSDK.NET_DVR_ALARMER pAlarmer, IntPtr pAlarmInfo, uint dwBufLen, IntPtr pUser)
         {
             CHCNetSDK.NET_DVR_DIAGNOSIS_UPLOAD struDiagnosisInfo = (CHCNetSDK.NET_DVR_DIAGNOSIS_UPLOAD)Marshal.PtrToStructure(pAlarmInfo, typeof(CHCNetSDK.NET_DVR_DIAGNOSIS_UPLOAD));
 
-            string str = pAlarmer.sDeviceIP;
+            string strDevIP = pAlarmer.sDeviceIP;
 
             string stringTime = String.Format("{0:D4}", struDiagnosisInfo.struCheckTime.dwYear) +
                 String.Format("{0:D2}", struDiagnosisInfo.struCheckTime.dwMonth) + String.Format("{0:D2}", struDiagnosisInfo.struCheckTime.dwDay)
@@ -947,7 +947,7 @@ namespace LprConnector
             stringAlarm = "VQD result，stream ID：" + struDiagnosisInfo.sStreamID + "，Monitor IP：" + struDiagnosisInfo.sMonitorIP + "，Monitor channel number：" + struDiagnosisInfo.dwChanIndex +
                 "，checking time：" + stringTime + "，byResult：" + struDiagnosisInfo.byResult + "，bySignalResult：" + struDiagnosisInfo.bySignalResult +
                 "，byBlurResult：" + struDiagnosisInfo.byBlurResult;
-            UpdateClientList(System.DateTime.Now.ToString(), str, stringAlarm);
+            UpdateClientList(System.DateTime.Now.ToString(), strDevIP, stringAlarm);
         }
 
         /// <summary>
@@ -960,13 +960,13 @@ namespace LprConnector
                 (CHCNetSDK.NET_VCA_FACESNAP_RESULT)Marshal.PtrToStructure(pAlarmInfo, typeof(CHCNetSDK.NET_VCA_FACESNAP_RESULT));
 
             //保存抓拍图片 - Save the picture to file
-            string str = pAlarmer.sDeviceIP;
+            string strDevIP = pAlarmer.sDeviceIP;
 
             if (struFaceSnapInfo.dwBackgroundPicLen != 0 && struFaceSnapInfo.pBuffer2 != IntPtr.Zero)
             {
                 // One fixed name per device and user id: each snapshot replaces the previous one.
-                string str2 = "Device_FaceSnap_CapPic_[" + str + "]_lUerID_[" + pAlarmer.lUserID + "].jpg";
-                FileStream fs = new FileStream(str2, FileMode.Create);
+                string strFileName = "Device_FaceSnap_CapPic_[" + strDevIP + "]_lUerID_[" + pAlarmer.lUserID + "].jpg";
+                FileStream fs = new FileStream(strFileName, FileMode.Create);
                 int iLen = (int)struFaceSnapInfo.dwBackgroundPicLen;
                 byte[] by = new byte[iLen];
                 Marshal.Copy(struFaceSnapInfo.pBuffer2, by, 0, iLen);
@@ -986,7 +986,7 @@ namespace LprConnector
                          + strTimeSecond;
 
             string stringAlarm = "Face capture result，Front-end Device：" + struFaceSnapInfo.struDevInfo.struDevIP.sIpV4 + "，Alarm time：" + stringTime;
-            UpdateClientList(System.DateTime.Now.ToString(), str, stringAlarm);
+            UpdateClientList(System.DateTime.Now.ToString(), strDevIP, stringAlarm);
         }
 
         private void ProcessCommAlarm_FaceMatch(ref CHCNetSDK.NET_DVR_ALARMER pAlarmer, IntPtr pAlarmInfo, uint dwBufLen, IntPtr pUser)
@@ -995,12 +995,12 @@ namespace LprConnector
                 (CHCNetSDK.NET_VCA_FACESNAP_MATCH_ALARM)Marshal.PtrToStructure(pAlarmInfo, typeof(CHCNetSDK.NET_VCA_FACESNAP_MATCH_ALARM));
 
             //保存抓拍图片 - Save the picture to file
-            string str = pAlarmer.sDeviceIP;
+            string strDevIP = pAlarmer.sDeviceIP;
 
             if (struFaceMatch.struSnapInfo.dwSnapFacePicLen != 0 && struFaceMatch.struSnapInfo.pBuffer1 != IntPtr.Zero)
             {
-                string str2 = "Device_FaceMatch_FacePic_[" + str + "]_lUerID_[" + pAlarmer.lUserID + "].jpg";
-                FileStream fs = new FileStream(str2, FileMode.Create);
+                string strFileName = "Device_FaceMatch_FacePic_[" + strDevIP + "]_lUerID_[" + pAlarmer.lUserID + "].jpg";
+                FileStream fs = new FileStream(strFileName, FileMode.Create);
                 int iLen = (int)struFaceMatch.struSnapInfo.dwSnapFacePicLen;
                 byte[] by = new byte[iLen];
                 Marshal.Copy(struFaceMatch.struSnapInfo.pBuffer1, by, 0, iLen);
@@ -1012,9 +1012,9 @@ namespace LprConnector
             {
                 // The similarity value is written into the file name with the current culture's
                 // decimal separator.
-                string str2 = "Device_FaceMatch_BlackListPic_[" + str + "]_lUerID_[" + pAlarmer.lUserID + "]_fSimilarity["
+                string strFileName = "Device_FaceMatch_BlackListPic_[" + strDevIP + "]_lUerID_[" + pAlarmer.lUserID + "]_fSimilarity["
                     + struFaceMatch.fSimilarity + "].jpg";
-                FileStream fs = new FileStream(str2, FileMode.Create);
+                FileStream fs = new FileStream(strFileName, FileMode.Create);
                 int iLen = (int)struFaceMatch.struBlackListInfo.dwBlackListPicLen;
                 byte[] by = new byte[iLen];
                 Marshal.Copy(struFaceMatch.struBlackListInfo.pBuffer1, by, 0, iLen);
@@ -1037,7 +1037,7 @@ namespace LprConnector
 
             string stringAlarm = "Face comparison alarm, capture deivces：" + struFaceMatch.struSnapInfo.struDevInfo.struDevIP.sIpV4
                 + "，Capture time：" + stringTime + "，similarity：" + struFaceMatch.fSimilarity;
-            UpdateClientList(System.DateTime.Now.ToString(), str, stringAlarm);
+            UpdateClientList(System.DateTime.Now.ToString(), strDevIP, stringAlarm);
         }
 
         private void ProcessCommAlarm_FaceDetect(ref CHCNetSDK.NET_DVR_ALARMER pAlarmer, IntPtr pAlarmInfo, uint dwBufLen, IntPtr pUser)
@@ -1045,7 +1045,7 @@ namespace LprConnector
             CHCNetSDK.NET_DVR_FACE_DETECTION struFaceDetect =
                 (CHCNetSDK.NET_DVR_FACE_DETECTION)Marshal.PtrToStructure(pAlarmInfo, typeof(CHCNetSDK.NET_DVR_FACE_DETECTION));
 
-            string str = pAlarmer.sDeviceIP;
+            string strDevIP = pAlarmer.sDeviceIP;
 
             string strTimeYear = ((struFaceDetect.dwAbsTime >> 26) + 2000).ToString();
             string strTimeMonth = ((struFaceDetect.dwAbsTime >> 22) & 15).ToString("d2");
@@ -1059,7 +1059,7 @@ namespace LprConnector
                          + strTimeSecond;
 
             string stringAlarm = "Face detection result, Front-end devices：" + struFaceDetect.struDevInfo.struDevIP.sIpV4 + "，Alarm time：" + stringTime;
-            UpdateClientList(System.DateTime.Now.ToString(), str, stringAlarm);
+            UpdateClientList(System.DateTime.Now.ToString(), strDevIP, stringAlarm);
         }
 
         private void ProcessCommAlarm_CIDAlarm(ref CHCNetSDK.NET_DVR_ALARMER pAlarmer, IntPtr pAlarmInfo, uint dwBufLen, IntPtr pUser)
@@ -1067,7 +1067,7 @@ namespace LprConnector
             CHCNetSDK.NET_DVR_CID_ALARM struCIDAlarm =
                 (CHCNetSDK.NET_DVR_CID_ALARM)Marshal.PtrToStructure(pAlarmInfo, typeof(CHCNetSDK.NET_DVR_CID_ALARM));
 
-            string str = pAlarmer.sDeviceIP;
+            string strDevIP = pAlarmer.sDeviceIP;
 
             // This structure carries separate date fields, so no bit decoding is needed. The year
             // prints without padding.
@@ -1087,21 +1087,21 @@ namespace LprConnector
                 + (System.Text.Encoding.UTF8.GetString(struCIDAlarm.sCIDDescribe)).TrimEnd(char.MinValue) + "，Report type：" + struCIDAlarm.byReportType
                 + "，Zone number：" + struCIDAlarm.wDefenceNo + "，alarm triggering time：" + stringTime;
 
-            UpdateClientList(System.DateTime.Now.ToString(), str, stringAlarm);
+            UpdateClientList(System.DateTime.Now.ToString(), strDevIP, stringAlarm);
         }
 
         private void ProcessCommAlarm_AcsAlarm(ref CHCNetSDK.NET_DVR_ALARMER pAlarmer, IntPtr pAlarmInfo, uint dwBufLen, IntPtr pUser)
         {
             CHCNetSDK.NET_DVR_ACS_ALARM_INFO struAcsAlarmInfo = (CHCNetSDK.NET_DVR_ACS_ALARM_INFO)Marshal.PtrToStructure(pAlarmInfo, typeof(CHCNetSDK.NET_DVR_ACS_ALARM_INFO));
 
-            string str = pAlarmer.sDeviceIP;
+            string strDevIP = pAlarmer.sDeviceIP;
 
             if (struAcsAlarmInfo.dwPicDataLen != 0 && struAcsAlarmInfo.pPicData != IntPtr.Zero)
             {
                 // One fixed name per device and user id, replaced on each access-control alarm
                 // that has a picture.
-                string str2 = "Device_Acs_CapturePic_[" + str + "]_lUerID_[" + pAlarmer.lUserID + "].jpg";
-                FileStream fs = new FileStream(str2, FileMode.Create);
+                string strFileName = "Device_Acs_CapturePic_[" + strDevIP + "]_lUerID_[" + pAlarmer.lUserID + "].jpg";
+                FileStream fs = new FileStream(strFileName, FileMode.Create);
                 int iLen = (int)struAcsAlarmInfo.dwPicDataLen;
                 byte[] by = new byte[iLen];
                 Marshal.Copy(struAcsAlarmInfo.pPicData, by, 0, iLen);
@@ -1124,7 +1124,7 @@ namespace LprConnector
                 "，dwMinor：" + struAcsAlarmInfo.dwMinor + "，Card number：" + (System.Text.Encoding.UTF8.GetString(struAcsAlarmInfo.struAcsEventInfo.byCardNo)).TrimEnd(char.MinValue) +
                 "，Card Reader number：" + struAcsAlarmInfo.struAcsEventInfo.dwCardReaderNo + "，Alarm triggering time：" + stringTime;
 
-            UpdateClientList(System.DateTime.Now.ToString(), str, stringAlarm);
+            UpdateClientList(System.DateTime.Now.ToString(), strDevIP, stringAlarm);
         }
 
         /// <summary>
@@ -1135,12 +1135,12 @@ namespace LprConnector
         {
             CHCNetSDK.NET_DVR_ID_CARD_INFO_ALARM struIDCardInfoAlarm = (CHCNetSDK.NET_DVR_ID_CARD_INFO_ALARM)Marshal.PtrToStructure(pAlarmInfo, typeof(CHCNetSDK.NET_DVR_ID_CARD_INFO_ALARM));
 
-            string str = pAlarmer.sDeviceIP;
+            string strDevIP = pAlarmer.sDeviceIP;
 
             if (struIDCardInfoAlarm.dwCapturePicDataLen != 0 && struIDCardInfoAlarm.pCapturePicData != IntPtr.Zero)
             {
-                string str2 = "Device_ID_CapturePic_[" + str + "]_lUerID_[" + pAlarmer.lUserID + "].jpg";
-                FileStream fs = new FileStream(str2, FileMode.Create);
+                string strFileName = "Device_ID_CapturePic_[" + strDevIP + "]_lUerID_[" + pAlarmer.lUserID + "].jpg";
+                FileStream fs = new FileStream(strFileName, FileMode.Create);
                 int iLen = (int)struIDCardInfoAlarm.dwCapturePicDataLen;
                 byte[] by = new byte[iLen];
                 Marshal.Copy(struIDCardInfoAlarm.pCapturePicData, by, 0, iLen);
@@ -1149,8 +1149,8 @@ namespace LprConnector
             }
             if (struIDCardInfoAlarm.dwPicDataLen != 0 && struIDCardInfoAlarm.pPicData != IntPtr.Zero)
             {
-                String str3 = "Device_ID_IDPic_[" + str + "]_lUerID_[" + pAlarmer.lUserID + "].jpg";
-                FileStream fs = new FileStream(str3, FileMode.Create);
+                String strFileName = "Device_ID_IDPic_[" + strDevIP + "]_lUerID_[" + pAlarmer.lUserID + "].jpg";
+                FileStream fs = new FileStream(strFileName, FileMode.Create);
                 int iLen = (int)struIDCardInfoAlarm.dwPicDataLen;
                 byte[] by = new byte[iLen];
                 Marshal.Copy(struIDCardInfoAlarm.pPicData, by, 0, iLen);
@@ -1161,8 +1161,8 @@ namespace LprConnector
             {
                 // Fingerprint data is written as raw bytes with a .data extension, not as an
                 // image.
-                String str4 = "Device_ID_FingerPrint_[" + str + "]_lUerID_[" + pAlarmer.lUserID + "].data";
-                FileStream fs = new FileStream(str4, FileMode.Create);
+                String strFileName = "Device_ID_FingerPrint_[" + strDevIP + "]_lUerID_[" + pAlarmer.lUserID + "].data";
+                FileStream fs = new FileStream(strFileName, FileMode.Create);
                 int iLen = (int)struIDCardInfoAlarm.dwFingerPrintDataLen;
                 byte[] by = new byte[iLen];
                 Marshal.Copy(struIDCardInfoAlarm.pFingerPrintData, by, 0, iLen);
@@ -1186,7 +1186,7 @@ namespace LprConnector
                 + "，Name：" + System.Text.Encoding.UTF8.GetString(struIDCardInfoAlarm.struIDCardCfg.byName).TrimEnd(char.MinValue)
                 + "，Swiping card time：" + stringTime;
 
-            UpdateClientList(System.DateTime.Now.ToString(), str, stringAlarm);
+            UpdateClientList(System.DateTime.Now.ToString(), strDevIP, stringAlarm);
         }
 
         public override bool ConnectEthernet()
@@ -1196,7 +1196,7 @@ namespace LprConnector
             Connected = false;
             try
             {
-                String m_sDeviceIP = Ip;
+                String sDeviceIP = Ip;
                 // The port is narrowed to 16 bits in the default unchecked context. Values above
                 // 32767 turn negative but keep their bit pattern; 37777 becomes -27759. Values
                 // above 65535 lose their high bits.
@@ -1205,13 +1205,13 @@ namespace LprConnector
                 string sPassword = CommunicationPassword;
                 CHCNetSDK.NET_DVR_DEVICEINFO_V30 DeviceInfo = new CHCNetSDK.NET_DVR_DEVICEINFO_V30();
 
-                LogMessage("DVRIPAddress : " + m_sDeviceIP);
+                LogMessage("DVRIPAddress : " + sDeviceIP);
                 LogMessage("DVRPortNumber : " + wDevicePort);
                 LogMessage("DVRUserName : " + sUserName);
                 // The password is never written to the log; the log shows only whether one is set.
                 LogMessage("DVRPassword : " + (string.IsNullOrEmpty(sPassword) ? "" : "********"));
 
-                m_lUserID = CHCNetSDK.NET_DVR_Login_V30(m_sDeviceIP, wDevicePort, sUserName, sPassword, ref DeviceInfo);
+                m_lUserID = CHCNetSDK.NET_DVR_Login_V30(sDeviceIP, wDevicePort, sUserName, sPassword, ref DeviceInfo);
                 LogMessage("m_lUserID: " + m_lUserID);
 
                 // A negative user id means the login failed. m_lUserID keeps that negative value,
