@@ -175,7 +175,7 @@ namespace LprConnector
                 String path = "";
                 if (ConfigurationManager.AppSettings["pathScreenShot"] != null)
                 {
-                    path = ConfigurationManager.AppSettings["pathScreenShot"].ToString();
+                    path = ConfigurationManager.AppSettings["pathScreenShot"];
                 }
 
                 // The separator is added only to a non-empty setting. When pathScreenShot is
